@@ -65,8 +65,7 @@ namespace Wireless_Settings.WSET_Info
 				if (!WirelessInfoService.IWlan.WlanGetInfo(ref info))
 				{
 					LogOut.Warning("Get Info failure...");
-					// Goes through the failure path without calling Leave.
-					LogOut.Enter();
+					LogOut.Leave();
 					return false;
 				}
 
@@ -134,7 +133,7 @@ namespace Wireless_Settings.WSET_Info
 				if (!WirelessInfoService.IWlan.WlanSetInfo(ref info))
 				{
 					LogOut.Warning("Set Intel Info failure...");
-					LogOut.Enter();
+					LogOut.Leave();
 					return false;
 				}
 

@@ -78,9 +78,9 @@ namespace Wireless_Settings.WSET_Info {
 
                     LogOut.Info("Registor IPC Channel Object");
                     try {
+                        ipc_prop["authorizedGroup"] = ownerSid.Translate(typeof(NTAccount)).Value;
                         srvChannel = new IpcServerChannel(ipc_prop,
-                                                    null,
-                                                    commonSD);
+                                                    null);
 
                         ChannelServices.RegisterChannel(srvChannel,false);
                     } catch (System.Exception e) {
@@ -115,8 +115,8 @@ namespace Wireless_Settings.WSET_Info {
 
                 try {
                     if (srvObjRef != null) {
-                        LogOut.Info("Unmarshal Server Object");
-                        RemotingServices.Unmarshal(srvObjRef);
+                        LogOut.Info("Disconnect Server Object");
+                        RemotingServices.Disconnect(serverObject);
                         srvObjRef = null;
                     }
                 } catch (System.Exception e) {

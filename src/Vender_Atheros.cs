@@ -399,8 +399,8 @@ namespace Wireless_Settings.WSET_Info
         */
         RET_DEV_FREQ_TYPE WlanBandInfoChange(int value1, int value2)
         {
-            // Maps a stored mode value to a band, and any value not listed gives FREQ_NONE. On XP
-            // the non-XP AG value also counts as dual band. Values written by WlanParamSet always
+            // Maps a stored mode value to a band, and any value not listed gives FREQ_NONE. AG also
+            // counts as dual band, from the table of the running OS. Values written by WlanParamSet always
             // map back: BG gives FREQ_24G and ABG gives FREQ_ALL.
             LogOut.Enter();
 
@@ -408,7 +408,7 @@ namespace Wireless_Settings.WSET_Info
             if ((int)WirelessInfoService.Info_OS_Version == (int)WirelessServiceUtil.OS_VERSION.SERVICE_OS_VERSION_XP)  // Windows XP
             {
                 if ((value1 == (int)Vender_Atheros.Freq_XP.WLANMODE_ATHEROS_XP_80211ABG) ||
-                    (value1 == (int)Vender_Atheros.Freq.WLANMODE_ATHEROS_80211AG))
+                    (value1 == (int)Vender_Atheros.Freq_XP.WLANMODE_ATHEROS_XP_80211AG))
                 {
                     // 2.4GHz / 5.0GHz
                     Freq_ret = RET_DEV_FREQ_TYPE.FREQ_ALL;

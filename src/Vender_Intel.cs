@@ -211,7 +211,7 @@ namespace Wireless_Settings.WSET_Info {
 
                         try
                         {
-                            if (WirelessInfoService.Info_OS_Version == RET_DEV_OS_VERSION.RET_DEV_OS_VERSION_VISTA)
+                            if (WirelessInfoService.Info_OS_Version == WirelessServiceUtil.OS_VERSION.SERVICE_OS_VERSION_VISTA)
                             {
                                 LogOut.Info("GetInfo Entry dword : {0}", wlanParam.entry_dword);
                                 if (Config.RegEntryCheck(EntryList, wlanParam.entry_dword))
@@ -222,9 +222,7 @@ namespace Wireless_Settings.WSET_Info {
                                 }
                                 else 
                                 {
-                                    // This logs entry_sz, but the missing entry here is
-                                    // entry_dword.
-                                    LogOut.Warning("Noting Entry : {0}", wlanParam.entry_sz);
+                                    LogOut.Warning("Noting Entry : {0}", wlanParam.entry_dword);
                                     child.Close();
                                     regkey.Close();
                                     return false;
@@ -393,7 +391,7 @@ namespace Wireless_Settings.WSET_Info {
                         }
 
                         // 11a/11bg
-                        if (WirelessInfoService.Info_OS_Version == RET_DEV_OS_VERSION.RET_DEV_OS_VERSION_VISTA)
+                        if (WirelessInfoService.Info_OS_Version == WirelessServiceUtil.OS_VERSION.SERVICE_OS_VERSION_VISTA)
                         {
                             LogOut.Info("Set Entry sz : {0}", wlanParam.entry_dword);
                             try
@@ -449,7 +447,7 @@ namespace Wireless_Settings.WSET_Info {
 			bool bret = true;
 			// Regeditの値初期化
 
-            if (WirelessInfoService.Info_OS_Version == RET_DEV_OS_VERSION.RET_DEV_OS_VERSION_VISTA)
+            if (WirelessInfoService.Info_OS_Version == WirelessServiceUtil.OS_VERSION.SERVICE_OS_VERSION_VISTA)
             {
                 wlanParam.entry_sz = WLANMODE_INTEL_MODULATION_TYPE;
                 wlanParam.entry_dword = WLANMODE_INTEL_BANDTYPE;
@@ -464,7 +462,7 @@ namespace Wireless_Settings.WSET_Info {
 
 			if (bset)
 			{
-                if (WirelessInfoService.Info_OS_Version == RET_DEV_OS_VERSION.RET_DEV_OS_VERSION_VISTA)
+                if (WirelessInfoService.Info_OS_Version == WirelessServiceUtil.OS_VERSION.SERVICE_OS_VERSION_VISTA)
                 {
                     if (band == RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN) // b/g/n
                     {
@@ -519,7 +517,7 @@ namespace Wireless_Settings.WSET_Info {
 			LogOut.Enter();
 			RET_DEV_FREQ_TYPE ret = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_UNKNOWN;
 
-            if (WirelessInfoService.Info_OS_Version == RET_DEV_OS_VERSION.RET_DEV_OS_VERSION_VISTA)
+            if (WirelessInfoService.Info_OS_Version == WirelessServiceUtil.OS_VERSION.SERVICE_OS_VERSION_VISTA)
             {
                 switch (value2)
                 {
