@@ -399,9 +399,9 @@ namespace Wireless_Settings.WSET_Info
         */
         RET_DEV_FREQ_TYPE WlanBandInfoChange(int value1, int value2)
         {
-            // Maps a stored mode value to a band, and any value not listed gives FREQ_NONE. AG also
-            // counts as dual band, from the table of the running OS. Values written by WlanParamSet always
-            // map back: BG gives FREQ_24G and ABG gives FREQ_ALL.
+            // Maps a stored mode value to a band, and any value not listed gives FREQ_NONE. AG
+            // also counts as dual band, from the table of the running OS. Values written by
+            // WlanParamSet always map back: BG gives FREQ_24G and ABG gives FREQ_ALL.
             LogOut.Enter();
 
             RET_DEV_FREQ_TYPE Freq_ret = RET_DEV_FREQ_TYPE.FREQ_NONE;
