@@ -1,5 +1,7 @@
 using System;
 using System.Collections;
+using System.IO;
+using System.Runtime.InteropServices;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;  // Interface:IServerChannelSink, etc
 using System.Runtime.Remoting.Channels.Ipc;
@@ -25,6 +27,9 @@ namespace Wireless_Settings.WSET_Info {
         }
 
         private event EventHandlerRegistHandler registEvent;
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern int chmod(string path, uint mode);
 
         protected override void Start() {
             try {
@@ -60,8 +65,8 @@ namespace Wireless_Settings.WSET_Info {
                     ipc_prop["portName"] = ipcPortName;
                     ipc_prop["exclusiveAddressUse"] = false;
 
-                    // IPC Channel Access
-                    SecurityIdentifier ownerSid = new SecurityIdentifier(WellKnownSidType.WorldSid,
+                    // IPC Channel Access: administrators only
+                    SecurityIdentifier ownerSid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid,
                                                                          null);
                     DiscretionaryAcl dacl= new DiscretionaryAcl(false,false,1);
                     dacl.AddAccess(AccessControlType.Allow,ownerSid,-1,
@@ -83,6 +88,12 @@ namespace Wireless_Settings.WSET_Info {
                                                     null);
 
                         ChannelServices.RegisterChannel(srvChannel,false);
+                        // Mono ignores authorizedGroup and opens its socket to every user: keep it
+                        // to the service's own account and root (mode 0600)
+                        if (Environment.OSVersion.Platform == PlatformID.Unix &&
+                            chmod(Path.Combine(Path.GetTempPath(), ipcPortName), 0x180) != 0) {
+                            throw new RemotingException("chmod failure... : " + Marshal.GetLastWin32Error());
+                        }
                     } catch (System.Exception e) {
                         LogOut.Error("{0}",e);
                         throw e;

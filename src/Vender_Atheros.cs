@@ -101,7 +101,7 @@ namespace Wireless_Settings.WSET_Info
                             {
                                 string str = (string)rksrc.GetValue("ComponentId");
 
-                                if (null != str)
+                                if (!string.IsNullOrEmpty(str))
                                 {
                                     // Find the part!
                                     int iLen = 0;
@@ -295,7 +295,7 @@ namespace Wireless_Settings.WSET_Info
                             try
                             {
                                 string str = (string)rksrc.GetValue("ComponentId");
-                                if (null != str)
+                                if (!string.IsNullOrEmpty(str))
                                 {
                                     // Find the part!
                                     int iLen = 0;

@@ -58,7 +58,7 @@ namespace Wireless_Settings.WSET_Info {
                             devid_reg = clsid_reg.OpenSubKey(acc_reg_str);
                             try {
                                 string value = (string)devid_reg.GetValue("ComponentId");
-                                if (value != null) {
+                                if (!string.IsNullOrEmpty(value)) {
                                     int cutnum = 0;
                                     int tlen_cut = value.Length;
                                     int tlen_dev = WirelessInfoService.WirelessDevID.Length;
@@ -181,7 +181,7 @@ namespace Wireless_Settings.WSET_Info {
                             devid_reg = clsid_reg.OpenSubKey(acc_reg_str,true);
                             try {
                                 string value = (string)devid_reg.GetValue("ComponentId");
-                                if (value != null) {
+                                if (!string.IsNullOrEmpty(value)) {
                                     int cutnum = 0;
                                     int tlen_cut = value.Length;
                                     int tlen_dev = WirelessInfoService.WirelessDevID.Length;
@@ -238,6 +238,8 @@ namespace Wireless_Settings.WSET_Info {
                                 LogOut.Leave();
                                 return false;
                             }
+                        } else {
+                            ret = false;
                         }
                         devid_reg.Close();
                     }

@@ -124,7 +124,7 @@ namespace Wireless_Settings.WSET_Info {
                             try
                             {
                                 string hwid = (string)child.GetValue(Config.WLANCLS_COMPONENT_ID);
-                                if (hwid != null)
+                                if (!string.IsNullOrEmpty(hwid))
                                 {
                                     // Compares only the shorter of the two lengths, ignoring case.
                                     // So a ComponentId that is a prefix of WirelessDevID also
@@ -319,7 +319,7 @@ namespace Wireless_Settings.WSET_Info {
                             try
                             {
                                 string hwid = (string)child.GetValue(Config.WLANCLS_COMPONENT_ID);
-                                if (hwid != null)
+                                if (!string.IsNullOrEmpty(hwid))
                                 {
                                     int length;
                                     int hwid_length = hwid.Length;
@@ -369,7 +369,7 @@ namespace Wireless_Settings.WSET_Info {
                         // 11a/11bgn
                         LogOut.Info("Set Entry sz : {0}", wlanParam.entry_sz);
                         // The string entry is only overwritten if it already exists. If it is
-                        // absent, nothing is written for it, yet the method can still return true.
+                        // absent, nothing is written and the method returns false.
                         string swlan = (string)child.GetValue(wlanParam.entry_sz);
                         if (swlan != null)
                         {
@@ -388,6 +388,13 @@ namespace Wireless_Settings.WSET_Info {
                                 LogOut.Leave();
                                 return false;
                             }
+                        }
+                        else
+                        {
+                            child.Close();
+                            regkey.Close();
+                            LogOut.Leave();
+                            return false;
                         }
 
                         // 11a/11bg

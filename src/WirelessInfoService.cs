@@ -103,7 +103,7 @@ namespace Wireless_Settings.WSET_Info
         {
             LogOut.Enter();
 
-            // Starts as success and becomes failure only when the IPC server cannot be created.
+            // Starts as success and becomes failure when any step of the start throws.
             // The finally block writes one event log entry for every start attempt, even when the
             // exception escapes and ServiceBase aborts the start.
             LOGID logId = LOGID.SERVICE_START_SUCCESS;
@@ -160,19 +160,6 @@ namespace Wireless_Settings.WSET_Info
                 {
                     LogOut.Enter();
 
-                    LogOut.Info("Start Remoting");
-                    try
-                    {
-                        // Create ipcServer object
-                        ipcServer = new IpcServer(RegistHandler);
-                    }
-                    catch (Exception ex)
-                    {
-                        LogOut.Error("Start Remoting failure... : {0}", ex);
-                        logId = LOGID.SERVICE_START_FAILURE;
-                        throw ex;
-                    }
-
                     // Get OS version
                     Info_OS_Version = WirelessServiceUtil.GetOSVersion();
 
@@ -194,12 +181,28 @@ namespace Wireless_Settings.WSET_Info
                         Config.WlanRegSetDevType(-1);
                         LogOut.Error("DevAccessUtil.DeviceExistence failure...");
                     }
+
+                    // The endpoint opens last, so no request is served before the OS version and
+                    // the device are known.
+                    LogOut.Info("Start Remoting");
+                    try
+                    {
+                        // Create ipcServer object
+                        ipcServer = new IpcServer(RegistHandler);
+                    }
+                    catch (Exception ex)
+                    {
+                        LogOut.Error("Start Remoting failure... : {0}", ex);
+                        logId = LOGID.SERVICE_START_FAILURE;
+                        throw ex;
+                    }
                 }
                 catch (Exception ex)
                 {
                     LogOut.Error("Exception : {0}", ex);
-                    // Any failure after the IPC server exists tears it down before rethrowing, so
-                    // a failed start leaves no listening endpoint.
+                    logId = LOGID.SERVICE_START_FAILURE;
+                    // Any failure tears down what the start built before rethrowing, so a failed
+                    // start leaves no listening endpoint and no device list.
                     this.FinalizeService();
                     throw ex;
                 }

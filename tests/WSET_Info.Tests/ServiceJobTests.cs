@@ -42,6 +42,15 @@ namespace Wireless_Settings.WSET_Info.Tests
                 Assert.Equal(2, Machine.Value(Machine.WsetPath, "WirelessDevType"));
                 Assert.Equal((int)WirelessServiceUtil.GetOSVersion(), Machine.Value(Machine.WsetPath, "OSVersion"));
                 Assert.Equal(started + 1, Machine.Events(LOGID.SERVICE_START_SUCCESS));
+
+                // Only the service's own account and root may connect to the endpoint
+                ProcessStartInfo stat = new ProcessStartInfo("stat", "-c %a " + Path.Combine(Path.GetTempPath(), IpcBase.IPC_PORT_NAME));
+                stat.UseShellExecute = false;
+                stat.RedirectStandardOutput = true;
+                using (Process process = Process.Start(stat))
+                {
+                    Assert.Equal("600", process.StandardOutput.ReadToEnd().Trim());
+                }
             });
         }
 
