@@ -228,7 +228,7 @@ namespace Wireless_Settings.WSET_Info
                 LogOut.Leave();
 
                 // True whenever a matching adapter was found, even if the stored value maps to
-                // FREQ_NONE.
+                // RET_DEV_FREQ_UNKNOWN.
                 return ret;
             }
             catch (Exception ex)
@@ -399,28 +399,29 @@ namespace Wireless_Settings.WSET_Info
         */
         RET_DEV_FREQ_TYPE WlanBandInfoChange(int value1, int value2)
         {
-            // Maps a stored mode value to a band, and any value not listed gives FREQ_NONE. AG
-            // also counts as dual band, from the table of the running OS. Values written by
-            // WlanParamSet always map back: BG gives FREQ_24G and ABG gives FREQ_ALL.
+            // Maps a stored mode value to a band, and any value not listed gives
+            // RET_DEV_FREQ_UNKNOWN. AG also counts as dual band, from the table of the running OS.
+            // Values written by WlanParamSet always map back: BG gives RET_DEV_FREQ_BGN and ABG
+            // gives RET_DEV_FREQ_ABGN.
             LogOut.Enter();
 
-            RET_DEV_FREQ_TYPE Freq_ret = RET_DEV_FREQ_TYPE.FREQ_NONE;
+            RET_DEV_FREQ_TYPE Freq_ret = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_UNKNOWN;
             if ((int)WirelessInfoService.Info_OS_Version == (int)WirelessServiceUtil.OS_VERSION.SERVICE_OS_VERSION_XP)  // Windows XP
             {
                 if ((value1 == (int)Vender_Atheros.Freq_XP.WLANMODE_ATHEROS_XP_80211ABG) ||
                     (value1 == (int)Vender_Atheros.Freq_XP.WLANMODE_ATHEROS_XP_80211AG))
                 {
                     // 2.4GHz / 5.0GHz
-                    Freq_ret = RET_DEV_FREQ_TYPE.FREQ_ALL;
+                    Freq_ret = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_ABGN;
                 }
                 else if (value1 == (int)Vender_Atheros.Freq_XP.WLANMODE_ATHEROS_XP_80211BG)
                 {
                     // 2.4GHz
-                    Freq_ret = RET_DEV_FREQ_TYPE.FREQ_24G;
+                    Freq_ret = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN;
                 }
                 else
                 {
-                    Freq_ret = RET_DEV_FREQ_TYPE.FREQ_NONE;
+                    Freq_ret = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_UNKNOWN;
                 }
             }
             else                                                                                    // Windows7  Windows Vista
@@ -429,16 +430,16 @@ namespace Wireless_Settings.WSET_Info
                     (value1 == (int)Vender_Atheros.Freq.WLANMODE_ATHEROS_80211AG))
                 {
                     // 2.4GHz / 5.0GHz
-                    Freq_ret = RET_DEV_FREQ_TYPE.FREQ_ALL;
+                    Freq_ret = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_ABGN;
                 }
                 else if (value1 == (int)Vender_Atheros.Freq.WLANMODE_ATHEROS_80211BG)
                 {
                     // 2.4GHz
-                    Freq_ret = RET_DEV_FREQ_TYPE.FREQ_24G;
+                    Freq_ret = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN;
                 }
                 else
                 {
-                    Freq_ret = RET_DEV_FREQ_TYPE.FREQ_NONE;
+                    Freq_ret = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_UNKNOWN;
                 }
             }
 
@@ -463,8 +464,8 @@ namespace Wireless_Settings.WSET_Info
         bool WlanParamSet(RET_DEV_FREQ_TYPE band, ref Config.WlanRegItem wlanParam, bool bset)
         {
             // When reading (bset false), only the entry name is set and the call always succeeds.
-            // When writing, only FREQ_24G and FREQ_ALL are accepted. Any other band returns false,
-            // so nothing is written.
+            // When writing, only RET_DEV_FREQ_BGN and RET_DEV_FREQ_ABGN are accepted. Any other
+            // band returns false, so nothing is written.
             LogOut.Enter();
 
             bool ret = true;
@@ -479,11 +480,11 @@ namespace Wireless_Settings.WSET_Info
                 // Info_OS_Version selects the value table. UNKNOWN writes the non-XP values.
                 if ((int)WirelessInfoService.Info_OS_Version == (int)WirelessServiceUtil.OS_VERSION.SERVICE_OS_VERSION_XP)  // Windows XP
                 {
-                    if (band == RET_DEV_FREQ_TYPE.FREQ_24G)         // WLANMODE_ATHEROS_XP_80211BG
+                    if (band == RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN)         // WLANMODE_ATHEROS_XP_80211BG
                     {
                         wlanParam.set_sz = (int)Vender_Atheros.Freq_XP.WLANMODE_ATHEROS_XP_80211BG;
                     }
-                    else if (band == RET_DEV_FREQ_TYPE.FREQ_ALL)    // WLANMODE_ATHEROS_XP_80211ABG
+                    else if (band == RET_DEV_FREQ_TYPE.RET_DEV_FREQ_ABGN)    // WLANMODE_ATHEROS_XP_80211ABG
                     {
                         wlanParam.set_sz = (int)Vender_Atheros.Freq_XP.WLANMODE_ATHEROS_XP_80211ABG;
                     }
@@ -496,11 +497,11 @@ namespace Wireless_Settings.WSET_Info
                 }
                 else	                                                                                    // Windows7  Windows Vista
                 {
-                    if (band == RET_DEV_FREQ_TYPE.FREQ_24G)         // WLANMODE_ATHEROS_80211BG
+                    if (band == RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN)         // WLANMODE_ATHEROS_80211BG
                     {
                         wlanParam.set_sz = (int)Vender_Atheros.Freq.WLANMODE_ATHEROS_80211BG;
                     }
-                    else if (band == RET_DEV_FREQ_TYPE.FREQ_ALL)    // WLANMODE_ATHEROS_80211ABG
+                    else if (band == RET_DEV_FREQ_TYPE.RET_DEV_FREQ_ABGN)    // WLANMODE_ATHEROS_80211ABG
                     {
                         wlanParam.set_sz = (int)Vender_Atheros.Freq.WLANMODE_ATHEROS_80211ABG;
                     }

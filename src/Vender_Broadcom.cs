@@ -265,15 +265,15 @@ namespace Wireless_Settings.WSET_Info {
             // IEEE802.11b/g/n   band=0 = AUTO
             // IEEE802.11b/g     band=1 = IEEE802.11b/g
             // IEEE802.11a       band=2 = IEEE802.11a
-            RET_DEV_FREQ_TYPE band = RET_DEV_FREQ_TYPE.WLANBAND_7MI_NON;
+            RET_DEV_FREQ_TYPE band = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_UNKNOWN;
             if (value1==0) {
-                band = RET_DEV_FREQ_TYPE.WLANBAND_7MI_80211BGN;
+                band = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN;
             } else  if (value1==1) {
-                band = RET_DEV_FREQ_TYPE.WLANBAND_7MI_80211BGN;
+                band = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN;
             } else if (value1==2) {
-                band = RET_DEV_FREQ_TYPE.WLANBAND_7MI_80211A;
+                band = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_A;
             } else {
-                band = RET_DEV_FREQ_TYPE.WLANBAND_7MI_NON;
+                band = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_UNKNOWN;
             }
 
             LogOut.Leave();
@@ -298,9 +298,9 @@ namespace Wireless_Settings.WSET_Info {
             // 2. IEEE802.11a     => 2
             //===========================================================
             if (bset == true) {
-                if (band == RET_DEV_FREQ_TYPE.WLANBAND_7MI_80211A) {
+                if (band == RET_DEV_FREQ_TYPE.RET_DEV_FREQ_A) {
                     wlanParam.set_sz = (int)Freq.WLANMODE_BROADCOM_INVALID_80211A;
-                } else if (band == RET_DEV_FREQ_TYPE.WLANBAND_7MI_80211BGN) {
+                } else if (band == RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN) {
                     wlanParam.set_sz = (int)Freq.WLANMODE_BROADCOM_INVALID_NON;
                 } else {
                     LogOut.Warning("Unknown BandRef failure...");

@@ -163,7 +163,7 @@ namespace Wireless_Settings.WSET_Info.Tests
             machine.WithService(client =>
             {
                 int switched = machine.Traced("[Enter] DeviceSetOnOff");
-                Assert.True(client.WlanSetInfo(new WlanInfoItem { Band = RET_DEV_FREQ_TYPE.FREQ_24G }));
+                Assert.True(client.WlanSetInfo(new WlanInfoItem { Band = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN }));
                 Assert.Equal(((int)Vender_Atheros.Freq.WLANMODE_ATHEROS_80211BG).ToString(), Machine.Value(driver, "wModeSelect"));
                 Assert.Equal(1, Machine.Value(Machine.WsetPath, "bandinfo"));
                 Assert.Equal(succeeded + 1, Machine.Events(LOGID.WSET_SET_INFO_SUCCESS));
@@ -223,7 +223,7 @@ namespace Wireless_Settings.WSET_Info.Tests
             machine.WithService(client =>
             {
                 Assert.True(client.WlanUpdateFreqinfo());
-                Assert.Equal((int)RET_DEV_FREQ_TYPE.WLANBAND_7MI_80211A, Machine.Value(Machine.WsetPath, "bandinfo"));
+                Assert.Equal((int)RET_DEV_FREQ_TYPE.RET_DEV_FREQ_A, Machine.Value(Machine.WsetPath, "bandinfo"));
             });
         }
 

@@ -60,7 +60,7 @@ namespace Wireless_Settings.WSET_Info.Tests
             Assert.Equal(RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN, Get(intel));
             Assert.True(Set(intel, RET_DEV_FREQ_TYPE.RET_DEV_FREQ_ABGN));
             Assert.Equal("34", Machine.Value(driver, "Wirelessmode"));
-            Assert.False(Set(intel, RET_DEV_FREQ_TYPE.WLANBAND_7MI_80211A));
+            Assert.False(Set(intel, RET_DEV_FREQ_TYPE.RET_DEV_FREQ_A));
 
             OnOs(WirelessServiceUtil.OS_VERSION.SERVICE_OS_VERSION_VISTA, () =>
             {
@@ -89,15 +89,15 @@ namespace Wireless_Settings.WSET_Info.Tests
             WirelessInfoService.WirelessDevID = Machine.BroadcomId;
             Vender_Broadcom broadcom = new Vender_Broadcom();
 
-            Assert.Equal(RET_DEV_FREQ_TYPE.WLANBAND_7MI_80211BGN, Get(broadcom));
-            Assert.True(Set(broadcom, RET_DEV_FREQ_TYPE.WLANBAND_7MI_80211A));
+            Assert.Equal(RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN, Get(broadcom));
+            Assert.True(Set(broadcom, RET_DEV_FREQ_TYPE.RET_DEV_FREQ_A));
             Assert.Equal("2", Machine.Value(driver, "band"));
-            Assert.Equal(RET_DEV_FREQ_TYPE.WLANBAND_7MI_80211A, Get(broadcom));
-            Assert.True(Set(broadcom, RET_DEV_FREQ_TYPE.WLANBAND_7MI_80211BGN));
+            Assert.Equal(RET_DEV_FREQ_TYPE.RET_DEV_FREQ_A, Get(broadcom));
+            Assert.True(Set(broadcom, RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN));
             Assert.Equal("0", Machine.Value(driver, "band"));
-            Assert.Equal(RET_DEV_FREQ_TYPE.WLANBAND_7MI_80211BGN, Get(broadcom));
+            Assert.Equal(RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN, Get(broadcom));
             Machine.Write(driver, "band", "3");
-            Assert.Equal(RET_DEV_FREQ_TYPE.WLANBAND_7MI_NON, Get(broadcom));
+            Assert.Equal(RET_DEV_FREQ_TYPE.RET_DEV_FREQ_UNKNOWN, Get(broadcom));
         }
 
         [Fact]
@@ -108,28 +108,28 @@ namespace Wireless_Settings.WSET_Info.Tests
             Vender_Atheros atheros = new Vender_Atheros();
 
             // No entry yet: dual band, from the running OS's table
-            Assert.Equal(RET_DEV_FREQ_TYPE.FREQ_ALL, Get(atheros));
-            Assert.True(Set(atheros, RET_DEV_FREQ_TYPE.FREQ_24G));
+            Assert.Equal(RET_DEV_FREQ_TYPE.RET_DEV_FREQ_ABGN, Get(atheros));
+            Assert.True(Set(atheros, RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN));
             Assert.Equal(((int)Vender_Atheros.Freq.WLANMODE_ATHEROS_80211BG).ToString(), Machine.Value(driver, "wModeSelect"));
-            Assert.Equal(RET_DEV_FREQ_TYPE.FREQ_24G, Get(atheros));
-            Assert.True(Set(atheros, RET_DEV_FREQ_TYPE.FREQ_ALL));
+            Assert.Equal(RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN, Get(atheros));
+            Assert.True(Set(atheros, RET_DEV_FREQ_TYPE.RET_DEV_FREQ_ABGN));
             Assert.Equal(((int)Vender_Atheros.Freq.WLANMODE_ATHEROS_80211ABG).ToString(), Machine.Value(driver, "wModeSelect"));
             Machine.Write(driver, "wModeSelect", ((int)Vender_Atheros.Freq.WLANMODE_ATHEROS_80211AG).ToString());
-            Assert.Equal(RET_DEV_FREQ_TYPE.FREQ_ALL, Get(atheros));
-            Assert.False(Set(atheros, RET_DEV_FREQ_TYPE.FREQ_NONE));
+            Assert.Equal(RET_DEV_FREQ_TYPE.RET_DEV_FREQ_ABGN, Get(atheros));
+            Assert.False(Set(atheros, RET_DEV_FREQ_TYPE.RET_DEV_FREQ_UNKNOWN));
 
             OnOs(WirelessServiceUtil.OS_VERSION.SERVICE_OS_VERSION_XP, () =>
             {
-                Assert.Equal(RET_DEV_FREQ_TYPE.FREQ_NONE, Get(atheros));
-                Assert.True(Set(atheros, RET_DEV_FREQ_TYPE.FREQ_24G));
+                Assert.Equal(RET_DEV_FREQ_TYPE.RET_DEV_FREQ_UNKNOWN, Get(atheros));
+                Assert.True(Set(atheros, RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN));
                 Assert.Equal(((int)Vender_Atheros.Freq_XP.WLANMODE_ATHEROS_XP_80211BG).ToString(), Machine.Value(driver, "wModeSelect"));
-                Assert.Equal(RET_DEV_FREQ_TYPE.FREQ_24G, Get(atheros));
-                Assert.True(Set(atheros, RET_DEV_FREQ_TYPE.FREQ_ALL));
+                Assert.Equal(RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN, Get(atheros));
+                Assert.True(Set(atheros, RET_DEV_FREQ_TYPE.RET_DEV_FREQ_ABGN));
                 Assert.Equal(((int)Vender_Atheros.Freq_XP.WLANMODE_ATHEROS_XP_80211ABG).ToString(), Machine.Value(driver, "wModeSelect"));
                 Machine.Write(driver, "wModeSelect", ((int)Vender_Atheros.Freq_XP.WLANMODE_ATHEROS_XP_80211AG).ToString());
-                Assert.Equal(RET_DEV_FREQ_TYPE.FREQ_ALL, Get(atheros));
+                Assert.Equal(RET_DEV_FREQ_TYPE.RET_DEV_FREQ_ABGN, Get(atheros));
                 Machine.Write(driver, "wModeSelect", null);
-                Assert.Equal(RET_DEV_FREQ_TYPE.FREQ_ALL, Get(atheros));
+                Assert.Equal(RET_DEV_FREQ_TYPE.RET_DEV_FREQ_ABGN, Get(atheros));
             });
         }
 
@@ -143,7 +143,7 @@ namespace Wireless_Settings.WSET_Info.Tests
             WirelessInfoService.WirelessDevID = Machine.BroadcomId;
             Vender_Broadcom broadcom = new Vender_Broadcom();
 
-            Assert.Equal(RET_DEV_FREQ_TYPE.WLANBAND_7MI_80211A, Get(broadcom));
+            Assert.Equal(RET_DEV_FREQ_TYPE.RET_DEV_FREQ_A, Get(broadcom));
             Machine.Write(driver, "ComponentId", @"pci\ven_14e4&dev_4329");
             WlanInfoItem info = new WlanInfoItem();
             Assert.False(broadcom.WlanGetInfo(ref info));
