@@ -14,9 +14,9 @@ namespace Wireless_Settings.WSET_Info {
         private const string WLANMODE_BROADCOM_NAME ="band";
 
         public enum Freq {
-            WLANMODE_BROADCOM_INVALID_NON    = 0,
-            WLANMODE_BROADCOM_INVALID_80211BG= 1,
-            WLANMODE_BROADCOM_INVALID_80211A = 2,
+            WLANMODE_BROADCOM_AUTO    = 0,
+            WLANMODE_BROADCOM_80211BG = 1,
+            WLANMODE_BROADCOM_80211A  = 2,
         }
 
         /// <summary>
@@ -266,11 +266,11 @@ namespace Wireless_Settings.WSET_Info {
             // IEEE802.11b/g     band=1 = IEEE802.11b/g
             // IEEE802.11a       band=2 = IEEE802.11a
             RET_DEV_FREQ_TYPE band = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_UNKNOWN;
-            if (value1==0) {
+            if (value1==(int)Freq.WLANMODE_BROADCOM_AUTO) {
                 band = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN;
-            } else  if (value1==1) {
+            } else  if (value1==(int)Freq.WLANMODE_BROADCOM_80211BG) {
                 band = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN;
-            } else if (value1==2) {
+            } else if (value1==(int)Freq.WLANMODE_BROADCOM_80211A) {
                 band = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_A;
             } else {
                 band = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_UNKNOWN;
@@ -299,9 +299,9 @@ namespace Wireless_Settings.WSET_Info {
             //===========================================================
             if (bset == true) {
                 if (band == RET_DEV_FREQ_TYPE.RET_DEV_FREQ_A) {
-                    wlanParam.set_sz = (int)Freq.WLANMODE_BROADCOM_INVALID_80211A;
+                    wlanParam.set_sz = (int)Freq.WLANMODE_BROADCOM_80211A;
                 } else if (band == RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN) {
-                    wlanParam.set_sz = (int)Freq.WLANMODE_BROADCOM_INVALID_NON;
+                    wlanParam.set_sz = (int)Freq.WLANMODE_BROADCOM_AUTO;
                 } else {
                     LogOut.Warning("Unknown BandRef failure...");
                     LogOut.Leave();

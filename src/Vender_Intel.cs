@@ -529,12 +529,12 @@ namespace Wireless_Settings.WSET_Info {
                 switch (value2)
                 {
                     // BandType 0 accepts ModulationType 0 to 2 as b/g/n.
-                    case 0:
+                    case (int)BANDTYPE.WLANMODE_INTEL_BAND_0:
                         switch (value1)
                         {
-                            case 0:
-                            case 1:
-                            case 2:
+                            case (int)MODULATION_TYPE.WLANMODE_INTEL_MODULATION_TYPE_0:
+                            case (int)MODULATION_TYPE.WLANMODE_INTEL_MODULATION_TYPE_1:
+                            case (int)MODULATION_TYPE.WLANMODE_INTEL_MODULATION_TYPE_2:
                                 ret = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN;
                                 break;
                             default:
@@ -543,8 +543,8 @@ namespace Wireless_Settings.WSET_Info {
                         }
                         break;
                     // BandType 1 counts as a/b/g/n only when ModulationType is 1.
-                    case 1:
-                        if (value1 == 1)
+                    case (int)BANDTYPE.WLANMODE_INTEL_BAND_1:
+                        if (value1 == (int)MODULATION_TYPE.WLANMODE_INTEL_MODULATION_TYPE_1)
                         {
                             ret = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_ABGN;
                         }
@@ -553,11 +553,11 @@ namespace Wireless_Settings.WSET_Info {
                             ret = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_UNKNOWN;
                         }
                         break;
-                    case 2:
+                    case (int)BANDTYPE.WLANMODE_INTEL_BAND_2:
                         switch (value1)
                         {
-                            case 1:
-                            case 2:
+                            case (int)MODULATION_TYPE.WLANMODE_INTEL_MODULATION_TYPE_1:
+                            case (int)MODULATION_TYPE.WLANMODE_INTEL_MODULATION_TYPE_2:
                                 ret = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_ABGN;
                                 break;
                             default:
