@@ -77,7 +77,7 @@ namespace Wireless_Settings.WSET_Info
 					{
 						// A missing or non-DWORD TaskIcon value throws here, and the catch below
 						// falls back to showing the icon.
-						info.IconView = ((int)reg.GetValue(WLAN_TASK_ICON)) == 1 ? true : false;
+						info.IconView = (int)reg.GetValue(WLAN_TASK_ICON) == 1;
 						reg.Close();
 					}
 					catch (Exception ex)

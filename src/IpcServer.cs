@@ -101,7 +101,7 @@ namespace Wireless_Settings.WSET_Info {
                     LogOut.Info("Registored IPC Channel Object {0}",ipcGroupName);
 
                     srvObjRef = RemotingServices.Marshal(
-                                            (MarshalByRefObject)serverObject,
+                                            serverObject,
                                             ipcReferenceType.UnderlyingSystemType.Name,
                                             ipcReferenceType);
 

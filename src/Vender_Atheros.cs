@@ -63,7 +63,7 @@ namespace Wireless_Settings.WSET_Info
                 Config.WlanRegItem wlanParam = new Config.WlanRegItem();
 
                 // Set vendor specific config parameters
-                if (WlanParamSet((RET_DEV_FREQ_TYPE)info.Band, ref wlanParam, false) == false)
+                if (WlanParamSet(info.Band, ref wlanParam, false) == false)
                 {
                     LogOut.Warning("Vender Set Param failure...");
                     LogOut.Leave();
@@ -193,7 +193,7 @@ namespace Wireless_Settings.WSET_Info
                         else
                         {
                             // < Default Setting >
-                            if ((int)WirelessInfoService.Info_OS_Version == (int)WirelessServiceUtil.OS_VERSION.SERVICE_OS_VERSION_XP)  // Windows XP
+                            if (WirelessInfoService.Info_OS_Version == WirelessServiceUtil.OS_VERSION.SERVICE_OS_VERSION_XP)  // Windows XP
                             {
                                 // An adapter whose entry was never set is reported as dual band,
                                 // using the table for the running OS.
@@ -260,7 +260,7 @@ namespace Wireless_Settings.WSET_Info
                 Config.WlanRegItem wlanParam = new Config.WlanRegItem();
 
                 // Set vendor specific config parameters
-                if (WlanParamSet((RET_DEV_FREQ_TYPE)info.Band, ref wlanParam, true) == false)
+                if (WlanParamSet(info.Band, ref wlanParam, true) == false)
                 {
                     LogOut.Warning("Vender Set Param failure...");
                     LogOut.Leave();
@@ -406,7 +406,7 @@ namespace Wireless_Settings.WSET_Info
             LogOut.Enter();
 
             RET_DEV_FREQ_TYPE Freq_ret = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_UNKNOWN;
-            if ((int)WirelessInfoService.Info_OS_Version == (int)WirelessServiceUtil.OS_VERSION.SERVICE_OS_VERSION_XP)  // Windows XP
+            if (WirelessInfoService.Info_OS_Version == WirelessServiceUtil.OS_VERSION.SERVICE_OS_VERSION_XP)  // Windows XP
             {
                 if ((value1 == (int)Vender_Atheros.Freq_XP.WLANMODE_ATHEROS_XP_80211ABG) ||
                     (value1 == (int)Vender_Atheros.Freq_XP.WLANMODE_ATHEROS_XP_80211AG))
@@ -478,7 +478,7 @@ namespace Wireless_Settings.WSET_Info
             if (bset == true)
             {
                 // Info_OS_Version selects the value table. UNKNOWN writes the non-XP values.
-                if ((int)WirelessInfoService.Info_OS_Version == (int)WirelessServiceUtil.OS_VERSION.SERVICE_OS_VERSION_XP)  // Windows XP
+                if (WirelessInfoService.Info_OS_Version == WirelessServiceUtil.OS_VERSION.SERVICE_OS_VERSION_XP)  // Windows XP
                 {
                     if (band == RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN)         // WLANMODE_ATHEROS_XP_80211BG
                     {

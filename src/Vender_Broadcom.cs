@@ -132,7 +132,7 @@ namespace Wireless_Settings.WSET_Info {
                     clsid_reg.Close();
                 } finally {
                     if (clsid_reg != null) {
-                        ((IDisposable)clsid_reg).Dispose();
+                        clsid_reg.Dispose();
                     }
                 }
                 LogOut.Leave();
@@ -246,7 +246,7 @@ namespace Wireless_Settings.WSET_Info {
                     clsid_reg.Close();
                 } finally {
                     if (clsid_reg != null) {
-                        ((IDisposable)clsid_reg).Dispose();
+                        clsid_reg.Dispose();
                     }
                 }
                 LogOut.Leave();

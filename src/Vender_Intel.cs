@@ -574,8 +574,7 @@ namespace Wireless_Settings.WSET_Info {
             {
                 foreach (Freq f in intel_bgn_array)
                 {
-                    int freq_val = (int)f;
-                    if (freq_val == value1)
+                    if ((int)f == value1)
                     {
                         ret = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN;
                         break;
@@ -584,8 +583,7 @@ namespace Wireless_Settings.WSET_Info {
 
                 foreach (Freq f in intel_abgn_array)
                 {
-                    int freq_val = (int)f;
-                    if (freq_val == value1)
+                    if ((int)f == value1)
                     {
                         ret = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_ABGN;
                         break;
