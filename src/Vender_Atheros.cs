@@ -73,7 +73,7 @@ namespace Wireless_Settings.WSET_Info
                 // Opened read-only. Each numbered subkey below holds one adapter's settings and is
                 // identified by its ComponentId. If this key cannot be opened, rkKey is null, and
                 // the resulting exception is caught by the outer handler, which returns false.
-                RegistryKey rkKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Class\\{4D36E972-E325-11CE-BFC1-08002BE10318}", false);
+                RegistryKey rkKey = Registry.LocalMachine.OpenSubKey(Config.WLANCLS_REG_PATH, false);
                 // Read Subkeys under KEY_CLASS
                 try
                 {
@@ -99,7 +99,7 @@ namespace Wireless_Settings.WSET_Info
 
                             try
                             {
-                                string str = (string)rksrc.GetValue("ComponentId");
+                                string str = (string)rksrc.GetValue(Config.WLANCLS_COMPONENT_ID);
 
                                 if (!string.IsNullOrEmpty(str))
                                 {
@@ -269,7 +269,7 @@ namespace Wireless_Settings.WSET_Info
 
                 // Opened writable because the matched adapter subkey is opened for writing through
                 // it.
-                RegistryKey rkKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Class\\{4D36E972-E325-11CE-BFC1-08002BE10318}", true);
+                RegistryKey rkKey = Registry.LocalMachine.OpenSubKey(Config.WLANCLS_REG_PATH, true);
                 // Read Subkeys under KEY_CLASS
                 try
                 {
@@ -294,7 +294,7 @@ namespace Wireless_Settings.WSET_Info
                             rksrc = rkKey.OpenSubKey(sbkey, true);
                             try
                             {
-                                string str = (string)rksrc.GetValue("ComponentId");
+                                string str = (string)rksrc.GetValue(Config.WLANCLS_COMPONENT_ID);
                                 if (!string.IsNullOrEmpty(str))
                                 {
                                     // Find the part!

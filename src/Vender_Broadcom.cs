@@ -39,7 +39,7 @@ namespace Wireless_Settings.WSET_Info {
                 //===========================================================
                 // Info値の取得および格納先のポインタ
                 //===========================================================
-                RegistryKey clsid_reg = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{4D36E972-E325-11CE-BFC1-08002BE10318}", false);
+                RegistryKey clsid_reg = Registry.LocalMachine.OpenSubKey(Config.WLANCLS_REG_PATH, false);
                 try {
                     if (clsid_reg.SubKeyCount <= 0) {
                         clsid_reg.Close();
@@ -57,7 +57,7 @@ namespace Wireless_Settings.WSET_Info {
                         try {
                             devid_reg = clsid_reg.OpenSubKey(acc_reg_str);
                             try {
-                                string value = (string)devid_reg.GetValue("ComponentId");
+                                string value = (string)devid_reg.GetValue(Config.WLANCLS_COMPONENT_ID);
                                 if (!string.IsNullOrEmpty(value)) {
                                     int cutnum = 0;
                                     int tlen_cut = value.Length;
@@ -162,7 +162,7 @@ namespace Wireless_Settings.WSET_Info {
                     return false;
                 }
 
-                RegistryKey clsid_reg = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{4D36E972-E325-11CE-BFC1-08002BE10318}", true);
+                RegistryKey clsid_reg = Registry.LocalMachine.OpenSubKey(Config.WLANCLS_REG_PATH, true);
                 try {
                     if (clsid_reg.SubKeyCount <= 0) {
                         clsid_reg.Close();
@@ -180,7 +180,7 @@ namespace Wireless_Settings.WSET_Info {
                         try {
                             devid_reg = clsid_reg.OpenSubKey(acc_reg_str,true);
                             try {
-                                string value = (string)devid_reg.GetValue("ComponentId");
+                                string value = (string)devid_reg.GetValue(Config.WLANCLS_COMPONENT_ID);
                                 if (!string.IsNullOrEmpty(value)) {
                                     int cutnum = 0;
                                     int tlen_cut = value.Length;
