@@ -160,7 +160,7 @@ namespace Wireless_Settings.WSET_Info
                     {
                         // Get to the information contents of a specific subkey!
                         string sztmp = "";
-                        int nOutValue = 0;
+                        int dword_value = 0;
                         // Get the key array under the subkey!
                         string[] aentrylist = rksrc.GetValueNames();
                         try
@@ -182,13 +182,13 @@ namespace Wireless_Settings.WSET_Info
                             LogOut.Leave();
                             return false;
                         }
-                        int value1;
+                        int sz_value;
                         if (sztmp != "")
                         {
                             // The entry holds the mode as decimal text, the same form WlanSetInfo
                             // writes. Non-numeric text throws, and the outer handler returns
                             // false.
-                            value1 = int.Parse(sztmp);
+                            sz_value = int.Parse(sztmp);
                         }
                         else
                         {
@@ -198,17 +198,17 @@ namespace Wireless_Settings.WSET_Info
                                 // An adapter whose entry was never set is reported as dual band,
                                 // using the table for the running OS.
                                 LogOut.Warning("Default Set");
-                                value1 = (int)Vender_Atheros.Freq_XP.WLANMODE_ATHEROS_XP_80211ABG;    // 5.0GHz & 2.4GHz Wide!
+                                sz_value = (int)Vender_Atheros.Freq_XP.WLANMODE_ATHEROS_XP_80211ABG;    // 5.0GHz & 2.4GHz Wide!
                             }
                             else                                                                                    // Windows7  Windows Vista
                             {
                                 LogOut.Warning("Default Set");
-                                value1 = (int)Vender_Atheros.Freq.WLANMODE_ATHEROS_80211ABG;	// 5.0GHz & 2.4GHz Wide!
+                                sz_value = (int)Vender_Atheros.Freq.WLANMODE_ATHEROS_80211ABG;	// 5.0GHz & 2.4GHz Wide!
                             }
                         }
 
                         // Determine the preference of the hit vendor!
-                        info.Band = WlanBandInfoChange(value1, nOutValue);
+                        info.Band = WlanBandInfoChange(sz_value, dword_value);
 
                         // Close the subkey's registry and module!
                         rksrc.Close();
@@ -386,18 +386,18 @@ namespace Wireless_Settings.WSET_Info
         }
         #endregion
 
-        #region private RET_DEV_FREQ_TYPE WlanBandInfoChange(int value1, int value2)
+        #region private RET_DEV_FREQ_TYPE WlanBandInfoChange(int sz_value, int dword_value)
         /*!
         @brief   Dual Range Transition Processing
 
-        @param   value1  Properties of radio frequency band
-        @param   value2  Unused
+        @param   sz_value     Properties of radio frequency band
+        @param   dword_value  Unused
 
         @retval  Acceptable properties of radio frequency bands
 
         @note    None
         */
-        RET_DEV_FREQ_TYPE WlanBandInfoChange(int value1, int value2)
+        RET_DEV_FREQ_TYPE WlanBandInfoChange(int sz_value, int dword_value)
         {
             // Maps a stored mode value to a band, and any value not listed gives
             // RET_DEV_FREQ_UNKNOWN. AG also counts as dual band, from the table of the running OS.
@@ -408,13 +408,13 @@ namespace Wireless_Settings.WSET_Info
             RET_DEV_FREQ_TYPE Freq_ret = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_UNKNOWN;
             if (WirelessInfoService.Info_OS_Version == WirelessServiceUtil.OS_VERSION.SERVICE_OS_VERSION_XP)  // Windows XP
             {
-                if ((value1 == (int)Vender_Atheros.Freq_XP.WLANMODE_ATHEROS_XP_80211ABG) ||
-                    (value1 == (int)Vender_Atheros.Freq_XP.WLANMODE_ATHEROS_XP_80211AG))
+                if ((sz_value == (int)Vender_Atheros.Freq_XP.WLANMODE_ATHEROS_XP_80211ABG) ||
+                    (sz_value == (int)Vender_Atheros.Freq_XP.WLANMODE_ATHEROS_XP_80211AG))
                 {
                     // 2.4GHz / 5.0GHz
                     Freq_ret = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_ABGN;
                 }
-                else if (value1 == (int)Vender_Atheros.Freq_XP.WLANMODE_ATHEROS_XP_80211BG)
+                else if (sz_value == (int)Vender_Atheros.Freq_XP.WLANMODE_ATHEROS_XP_80211BG)
                 {
                     // 2.4GHz
                     Freq_ret = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN;
@@ -426,13 +426,13 @@ namespace Wireless_Settings.WSET_Info
             }
             else                                                                                    // Windows7  Windows Vista
             {
-                if ((value1 == (int)Vender_Atheros.Freq.WLANMODE_ATHEROS_80211ABG) ||
-                    (value1 == (int)Vender_Atheros.Freq.WLANMODE_ATHEROS_80211AG))
+                if ((sz_value == (int)Vender_Atheros.Freq.WLANMODE_ATHEROS_80211ABG) ||
+                    (sz_value == (int)Vender_Atheros.Freq.WLANMODE_ATHEROS_80211AG))
                 {
                     // 2.4GHz / 5.0GHz
                     Freq_ret = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_ABGN;
                 }
-                else if (value1 == (int)Vender_Atheros.Freq.WLANMODE_ATHEROS_80211BG)
+                else if (sz_value == (int)Vender_Atheros.Freq.WLANMODE_ATHEROS_80211BG)
                 {
                     // 2.4GHz
                     Freq_ret = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN;

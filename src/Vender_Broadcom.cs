@@ -102,7 +102,7 @@ namespace Wireless_Settings.WSET_Info {
                     //=======================================================
                     if (devid_reg != null) {
                         string tmp_val = "";
-                        int val2 = 0;
+                        int dword_value = 0;
 
                         string[] names = devid_reg.GetValueNames();
                         try {
@@ -121,12 +121,12 @@ namespace Wireless_Settings.WSET_Info {
                             clsid_reg.Close();
                             return false;
                         }
-                        int val1=0;
+                        int sz_value=0;
                         if (tmp_val!="") {
-                            val1 = int.Parse(tmp_val);
+                            sz_value = int.Parse(tmp_val);
                         }
 
-                        info.Band = WlanBandInfoChange(val1,val2);
+                        info.Band = WlanBandInfoChange(sz_value,dword_value);
                         devid_reg.Close();
                     }
                     clsid_reg.Close();
@@ -259,18 +259,18 @@ namespace Wireless_Settings.WSET_Info {
         }
 
         #region Private Method
-        private RET_DEV_FREQ_TYPE WlanBandInfoChange(int value1,int value2) {
+        private RET_DEV_FREQ_TYPE WlanBandInfoChange(int sz_value,int dword_value) {
             LogOut.Enter();
 
             // IEEE802.11b/g/n   band=0 = AUTO
             // IEEE802.11b/g     band=1 = IEEE802.11b/g
             // IEEE802.11a       band=2 = IEEE802.11a
             RET_DEV_FREQ_TYPE band = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_UNKNOWN;
-            if (value1==(int)Freq.WLANMODE_BROADCOM_AUTO) {
+            if (sz_value==(int)Freq.WLANMODE_BROADCOM_AUTO) {
                 band = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN;
-            } else  if (value1==(int)Freq.WLANMODE_BROADCOM_80211BG) {
+            } else  if (sz_value==(int)Freq.WLANMODE_BROADCOM_80211BG) {
                 band = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN;
-            } else if (value1==(int)Freq.WLANMODE_BROADCOM_80211A) {
+            } else if (sz_value==(int)Freq.WLANMODE_BROADCOM_80211A) {
                 band = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_A;
             } else {
                 band = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_UNKNOWN;

@@ -515,22 +515,22 @@ namespace Wireless_Settings.WSET_Info {
 		}
 
 		/// <summary>
-		/// value1 is the string entry parsed as a number, and value2 is the Vista BandType DWORD.
-		/// Example on Vista: BandType 2 with ModulationType 2 gives ABGN, and BandType 0 with
-		/// ModulationType 2 gives BGN. Outside Vista, 34 gives ABGN.
+		/// sz_value is the string entry parsed as a number, and dword_value is the Vista BandType
+		/// DWORD. Example on Vista: BandType 2 with ModulationType 2 gives ABGN, and BandType 0
+		/// with ModulationType 2 gives BGN. Outside Vista, 34 gives ABGN.
 		/// </summary>
-		private RET_DEV_FREQ_TYPE WlanBandInfoChange(int value1, int value2)
+		private RET_DEV_FREQ_TYPE WlanBandInfoChange(int sz_value, int dword_value)
 		{
 			LogOut.Enter();
 			RET_DEV_FREQ_TYPE ret = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_UNKNOWN;
 
             if (WirelessInfoService.Info_OS_Version == WirelessServiceUtil.OS_VERSION.SERVICE_OS_VERSION_VISTA)
             {
-                switch (value2)
+                switch (dword_value)
                 {
                     // BandType 0 accepts ModulationType 0 to 2 as b/g/n.
                     case (int)BANDTYPE.WLANMODE_INTEL_BAND_0:
-                        switch (value1)
+                        switch (sz_value)
                         {
                             case (int)MODULATION_TYPE.WLANMODE_INTEL_MODULATION_TYPE_0:
                             case (int)MODULATION_TYPE.WLANMODE_INTEL_MODULATION_TYPE_1:
@@ -544,7 +544,7 @@ namespace Wireless_Settings.WSET_Info {
                         break;
                     // BandType 1 counts as a/b/g/n only when ModulationType is 1.
                     case (int)BANDTYPE.WLANMODE_INTEL_BAND_1:
-                        if (value1 == (int)MODULATION_TYPE.WLANMODE_INTEL_MODULATION_TYPE_1)
+                        if (sz_value == (int)MODULATION_TYPE.WLANMODE_INTEL_MODULATION_TYPE_1)
                         {
                             ret = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_ABGN;
                         }
@@ -554,7 +554,7 @@ namespace Wireless_Settings.WSET_Info {
                         }
                         break;
                     case (int)BANDTYPE.WLANMODE_INTEL_BAND_2:
-                        switch (value1)
+                        switch (sz_value)
                         {
                             case (int)MODULATION_TYPE.WLANMODE_INTEL_MODULATION_TYPE_1:
                             case (int)MODULATION_TYPE.WLANMODE_INTEL_MODULATION_TYPE_2:
@@ -574,7 +574,7 @@ namespace Wireless_Settings.WSET_Info {
             {
                 foreach (Freq f in intel_bgn_array)
                 {
-                    if ((int)f == value1)
+                    if ((int)f == sz_value)
                     {
                         ret = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_BGN;
                         break;
@@ -583,7 +583,7 @@ namespace Wireless_Settings.WSET_Info {
 
                 foreach (Freq f in intel_abgn_array)
                 {
-                    if ((int)f == value1)
+                    if ((int)f == sz_value)
                     {
                         ret = RET_DEV_FREQ_TYPE.RET_DEV_FREQ_ABGN;
                         break;
