@@ -6,8 +6,8 @@ using Xunit;
 namespace Wireless_Settings.WSET_Info.Tests
 {
     /// <summary>
-    /// One test a job of the running service: started as mono-service starts it, with the
-    /// stand-ins and a seeded registry, and called through an IPC client channel.
+    /// The running service: started as mono-service starts it, with the stand-ins and a seeded
+    /// registry, and called through an IPC client channel.
     /// </summary>
     [Collection("Machine")]
     public class ServiceJobTests

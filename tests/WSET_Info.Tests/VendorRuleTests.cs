@@ -4,8 +4,8 @@ using Xunit;
 namespace Wireless_Settings.WSET_Info.Tests
 {
     /// <summary>
-    /// The rules the jobs rest on: each vendor's band table both ways, the adapter and entry
-    /// matching, and the reading of WlanDevInfo.
+    /// Each vendor's band table both ways, the adapter and entry matching, and the reading of
+    /// WlanDevInfo.
     /// </summary>
     [Collection("Machine")]
     public class VendorRuleTests
